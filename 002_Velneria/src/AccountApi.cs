@@ -65,13 +65,13 @@ public sealed class AccountApi : IDisposable
         using(response)
         {
             if(response.StatusCode==HttpStatusCode.Unauthorized)throw new UnauthorizedAccessException("Login/senha inválidos ou sessão expirada. Entre novamente.");
-            if(response.StatusCode==HttpStatusCode.TooManyRequests)throw new IOException("Muitas tentativas. Aguarde alguns minutos.");
+            if(response.StatusCode==(HttpStatusCode)429)throw new IOException("Muitas tentativas. Aguarde alguns minutos.");
             if(!response.IsSuccessStatusCode)
             {
                 // For these statuses, a JSON "message" of at most 300 characters is raised as an
                 // ArgumentException; the catch below handles only JsonException, so that exception
                 // propagates, and any other case ends in the generic IOException.
-                if(response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict or HttpStatusCode.UnprocessableEntity)
+                if(response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict or (HttpStatusCode)422)
                     try
                     {
                         var error=await response.Content.ReadFromJsonAsync<JsonElement>();
@@ -84,7 +84,7 @@ public sealed class AccountApi : IDisposable
             // other than application/json, such as an HTML page, is refused.
             if(response.Content.Headers.ContentType?.MediaType!="application/json")
                 throw new IOException("O site ainda não está respondendo com a API do launcher.");
-            await using Stream body=await response.Content.ReadAsStreamAsync(deadline.Token);
+            using Stream body=await response.Content.ReadAsStreamAsync(deadline.Token);
             using MemoryStream bytes=new();
             var buffer=new byte[8192]; int read;
             while((read=await body.ReadAsync(buffer,deadline.Token))>0)
@@ -133,7 +133,7 @@ public sealed class AccountApi : IDisposable
         // endpoint's path. This call bypasses Request and has its own 15-second deadline.
         using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(15));using var response=await http.GetAsync(new Uri(endpoint,"/captcha/200/70"),HttpCompletionOption.ResponseHeadersRead,deadline.Token);
         response.EnsureSuccessStatusCode();var mime=response.Content.Headers.ContentType?.MediaType;if(mime is not ("image/png"or"image/jpeg"))throw new IOException("Imagem de segurança indisponível.");
-        await using var stream=await response.Content.ReadAsStreamAsync(deadline.Token);using var bytes=new MemoryStream();var buffer=new byte[4096];int read;
+        using var stream=await response.Content.ReadAsStreamAsync(deadline.Token);using var bytes=new MemoryStream();var buffer=new byte[4096];int read;
         while((read=await stream.ReadAsync(buffer,deadline.Token))>0){if(bytes.Length+read>256000)throw new IOException("Imagem de segurança inválida.");bytes.Write(buffer,0,read);}
         // Returns a data URI that embeds images of at most 256000 bytes directly.
         return "data:"+mime+";base64,"+Convert.ToBase64String(bytes.ToArray());

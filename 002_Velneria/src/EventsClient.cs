@@ -42,7 +42,7 @@ public sealed class EventsClient : IDisposable
         using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentType?.MediaType != "application/json") throw new IOException("Agenda indisponível.");
-        await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var bytes = new MemoryStream();
         var buffer = new byte[4096];
         int n;

@@ -33,7 +33,7 @@ public sealed class LocalState {
 				// The deserialized dictionary uses the default comparer, so it is rebuilt here
 				// with the case-insensitive one. Null entries and hashes that are not 64
 				// characters long are dropped.
-				entries = new Dictionary<string, Entry>(loaded.Where(e => e.Value != null && e.Value.Sha256?.Length == 64),
+				entries = loaded.Where(e => e.Value != null && e.Value.Sha256?.Length == 64).ToDictionary(e => e.Key, e => e.Value,
 					StringComparer.OrdinalIgnoreCase);
 			}
 		} catch(Exception ex) when(ex is JsonException or IOException or ArgumentException) {

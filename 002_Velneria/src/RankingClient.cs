@@ -18,7 +18,7 @@ api=Security.Https(apiBase.TrimEnd('/')+"/");using var timeout=CancellationToken
 using var response=await http.GetAsync(new Uri(api,$"ranking?type={type}&period={period}"),HttpCompletionOption.ResponseHeadersRead,timeout.Token);response.EnsureSuccessStatusCode();
 if(response.Content.Headers.ContentType?.MediaType!="application/json")throw new IOException("Resposta inválida.");
 // The body is copied in 8 KB chunks and aborted once it would pass 1,048,576 bytes.
-await using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);using var bytes=new MemoryStream();var read=new byte[8192];int count;while((count=await stream.ReadAsync(read,timeout.Token))>0){if(bytes.Length+count>1048576)throw new IOException("Ranking excedeu o limite.");bytes.Write(read,0,count);}
+using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);using var bytes=new MemoryStream();var read=new byte[8192];int count;while((count=await stream.ReadAsync(read,timeout.Token))>0){if(bytes.Length+count>1048576)throw new IOException("Ranking excedeu o limite.");bytes.Write(read,0,count);}
 // The name table is cleared here, so if the loop below throws, it keeps only the names read before
 // the failing row.
 using var document=JsonDocument.Parse(bytes.ToArray());var rows=document.RootElement.GetProperty("rows");if(rows.GetArrayLength()>100)throw new IOException("Ranking inválido.");var guild=document.RootElement.GetProperty("type").GetString()=="guild";ct.ThrowIfCancellationRequested();profiles.Clear();

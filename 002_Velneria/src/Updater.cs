@@ -46,7 +46,7 @@ public sealed partial class Updater : IDisposable
     /// Replaceable; the default reads free space on the drive holding the given path's root.
     /// </summary>
     public Func<string, long> FreeSpace = path => new DriveInfo(Path.GetPathRoot(path)!).AvailableFreeSpace;
-    public IReadOnlyList<ClientFile> ManagedFiles => manifest?.Files.AsReadOnly() ?? Array.Empty<ClientFile>();
+    public IReadOnlyList<ClientFile> ManagedFiles => (IReadOnlyList<ClientFile>?)manifest?.Files.AsReadOnly() ?? Array.Empty<ClientFile>();
     public bool Ready { get; private set; }
     public string Version => manifest?.Version ?? "—";
     /// <summary>
@@ -176,7 +176,7 @@ public sealed partial class Updater : IDisposable
             return;
         }
         response.EnsureSuccessStatusCode();
-        await using var input = await response.Content.ReadAsStreamAsync(ct);
+        using var input = await response.Content.ReadAsStreamAsync(ct);
         using var manifestBytes = new MemoryStream();
         var readBuffer = new byte[8192];
         int read;
@@ -247,7 +247,7 @@ public sealed partial class Updater : IDisposable
             throw new IOException("Outra janela do launcher já está atualizando esta pasta. Feche as outras e tente de novo.");
         }
         // Disposed at method end, which releases the lock on every exit path.
-        await using var exclusiveLock = lockStream;
+        using var exclusiveLock = lockStream;
         if (state == null) state = LocalState.Load(root);
         // With nothing to download, only stale files are pruned, and a ready report is sent only
         // if something was removed.
@@ -299,6 +299,78 @@ public sealed partial class Updater : IDisposable
             // Seconds left are the bytes left divided by the rate, so 300 MB left at 10 MB/s gives
             // 30; with no rate yet it reports 0.
             Progress?.Invoke(new UpdateProgress("downloading", file, bytes, total, rate, Version, rate > 0 ? Math.Max(0L, total - bytes) / rate : 0));
+        }
+        // Downloads one hash group into its .part once, resuming what is already staged, then
+        // copies it to every path of the group. Bytes count toward done as they arrive and are
+        // taken back when the group fails, so a later retry of the group does not count them twice.
+        async Task install(IGrouping<string, ClientFile> group, CancellationToken token)
+        {
+            var first = group.First();
+            var part = Security.SafePath(root, ".velneria/" + first.Sha256 + ".part");
+            var url = new Uri(new Uri(manifest!.BaseUrl.TrimEnd('/') + "/"), first.Sha256);
+            long counted = 0;
+            void Count(long bytes) { Interlocked.Add(ref done, bytes); counted += bytes; }
+            try
+            {
+                for (var attempt = 1; ; attempt++)
+                {
+                    try
+                    {
+                        var staged = File.Exists(part) ? new FileInfo(part).Length : 0;
+                        if (staged > first.Size) { File.Delete(part); staged = 0; }
+                        Count(staged - counted);
+                        if (staged < first.Size)
+                        {
+                            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                            if (staged > 0) request.Headers.Range = new RangeHeaderValue(staged, null);
+                            using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+                            if (response.StatusCode == HttpStatusCode.NotFound) throw new FileNotOnServerException(first.Path);
+                            response.EnsureSuccessStatusCode();
+                            // A server that ignores the range sends the whole file, which replaces
+                            // the staged bytes.
+                            var append = response.StatusCode == HttpStatusCode.PartialContent;
+                            if (!append) Count(-counted);
+                            using var input = await response.Content.ReadAsStreamAsync(token);
+                            using var output = new FileStream(part, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+                            var buffer = new byte[81920];
+                            int read;
+                            // A read that brings no byte within StallTimeout ends the try with a
+                            // TimeoutException.
+                            while ((read = await input.ReadAsync(buffer, 0, buffer.Length, token).WaitAsync(StallTimeout, token)) > 0)
+                            {
+                                await output.WriteAsync(buffer, 0, read, token);
+                                Count(read);
+                                Report(first.Path);
+                            }
+                        }
+                        if (!await Security.Matches(part, first, token))
+                        {
+                            File.Delete(part);
+                            Count(-counted);
+                            throw new InvalidDataException("Arquivo com defeito: " + first.Path);
+                        }
+                        break;
+                    }
+                    catch (Exception ex) when (attempt < MaxAttempts && Retryable(ex, token))
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(attempt), token);
+                    }
+                }
+                var copies = 0;
+                foreach (var file in group)
+                {
+                    var target = Security.SafePath(root, file.Path);
+                    await RetryFile(() => { PrepareTarget(target); File.Copy(part, target, true); }, token);
+                    lock (gate) state!.Set(file.Path, new FileInfo(target), file.Sha256);
+                    if (copies++ > 0) Count(file.Size);
+                    Report(file.Path, true);
+                }
+            }
+            catch
+            {
+                Interlocked.Add(ref done, -counted);
+                throw;
+            }
         }
         // Tamanho decrescente: prefixa o arquivo grande primeiro, e depois abastece as outras
         // três threads com o resto.
