@@ -181,10 +181,10 @@ internal sealed class LauncherWindow : Form
     private void SendStartup() => Send(new { type = "windowsStartup", enabled = startup.Enabled, registered = startup.Registered, message = startupError });
     private string SessionPath => Path.Combine(user, "session.bin");
     /// <summary>
-    /// A new ClientOptions is built on each access, always pointing at the same backup file in the
+    /// A new GraphicsOptions is built on each access, always pointing at the same backup file in the
     /// user folder.
     /// </summary>
-    private ClientOptions Options => new(Path.Combine(user, "client-options-backup.json"));
+    private GraphicsOptions Options => new(Path.Combine(user, "client-options-backup.json"));
     /// <summary>
     /// Decides whether SaveSession writes the session to disk. Login and RestoreSession set it;
     /// logout and forgetRememberedAccount clear it.

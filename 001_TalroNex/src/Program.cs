@@ -247,7 +247,7 @@ sealed class GraphicsOptions
         _ => throw new ArgumentException("Perfil gráfico inválido.")
     };
 
-    public void Set(string root, string name, string value)
+    public System.Collections.Generic.Dictionary<string, string?> Set(string root, string name, string value)
     {
         // A preset name expands to all eight fields; any other name becomes a one-entry change,
         // and an unknown preset throws from Preset.
@@ -272,6 +272,7 @@ sealed class GraphicsOptions
             System.IO.File.WriteAllText(backup, System.Text.Json.JsonSerializer.Serialize(Read(root)));
         }
         Apply(root, changes);
+        return Read(root);
     }
 
     static void Apply(string root, System.Collections.Generic.Dictionary<string, string> changes)
@@ -326,15 +327,16 @@ sealed class GraphicsOptions
     /// With no backup this does nothing. The backup is deleted only after Apply succeeds, so a
     /// failed restore can be tried again, and the next Set takes a fresh snapshot.
     /// </summary>
-    public void Restore(string root)
+    public System.Collections.Generic.Dictionary<string, string?> Restore(string root)
     {
         string backup = Backup(root);
-        if (!System.IO.File.Exists(backup)) return;
+        if (!System.IO.File.Exists(backup)) return Read(root);
         var values = System.Text.Json.JsonSerializer
             .Deserialize<System.Collections.Generic.Dictionary<string, string?>>(
                 System.IO.File.ReadAllText(backup)) ?? throw new System.IO.IOException("Backup gráfico inválido.");
         Apply(root, values!);
         System.IO.File.Delete(backup);
+        return Read(root);
     }
 }
 
