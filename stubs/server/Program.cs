@@ -246,7 +246,7 @@ IResult Manifest(string name, IEnumerable<(string Relative, string Full)> files)
     var list = files.Select(f => new { Path = f.Relative, Size = new FileInfo(f.Full).Length, Sha256 = Hash(f.Full) }).ToList();
     var manifest = JsonSerializer.Serialize(new { Version = list.Count == 0 ? "0" : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("|", list.Select(f => f.Sha256)))))[..12], Files = list, BaseUrl = $"{origin}/{name}/files/" });
     var signature = Convert.ToBase64String(signing.SignData(Encoding.UTF8.GetBytes(manifest), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-    return Results.Json(new { Manifest = manifest, Signature = signature });
+    return Results.Json(new { Manifest = manifest, Signature = signature }, new JsonSerializerOptions());
 }
 IResult Content(IEnumerable<(string Relative, string Full)> files, string sha)
 {
