@@ -10,7 +10,7 @@
   const time = seconds => seconds >= 3600 ? Math.floor(seconds / 3600) + 'h ' + Math.floor(seconds % 3600 / 60) + 'min' : Math.floor(seconds / 60) + 'min ' + Math.floor(seconds % 60) + 's';
   const stateNames = { uninstalled: 'Nenhuma pasta escolhida', idle: 'Pronto para verificar', checking: 'Verificando arquivos', available: 'Atualização disponível',
     downloading: 'Baixando', paused: 'Pausado', ready: 'Pronto para jogar', running: 'Jogo aberto', error: 'Erro' };
-  let requestId = 0, rankingRequest = 0, marketRequest = 0, eventsRequest = '', marketPage = 1, pixOrder = null, state = '';
+  let install = '', requestId = 0, rankingRequest = 0, marketRequest = 0, eventsRequest = '', marketPage = 1, pixOrder = null, state = '';
 
   // Table of rows; the first row's keys are the columns. onRow makes each row clickable.
   function table(rows, onRow) {
@@ -32,7 +32,8 @@
     state = value;
     text('status', (stateNames[value] || value) + (message ? ': ' + message : ''));
     $('primary').textContent = value === 'downloading' ? 'Pausar' : value === 'running' ? 'Jogando' : value === 'ready' ? 'Jogar' : value === 'paused' ? 'Continuar' : 'Jogar';
-    if (extra) text('installInfo', 'Pasta: ' + (extra.install || '—') + ' • Versão instalada: ' + (extra.installed || '—') + (extra.fileCount != null ? ' • ' + extra.fileCount + ' arquivos' : ''));
+    if (extra && extra.install !== undefined) install = extra.install;
+    if (extra) text('installInfo', 'Pasta: ' + (install || '—') + ' • Versão instalada: ' + (extra.installed || '—') + (extra.fileCount != null ? ' • ' + extra.fileCount + ' arquivos' : ''));
   }
   function showProfile(profile) {
     if (!profile) { $('profile').textContent = 'Você não entrou.'; return; }
