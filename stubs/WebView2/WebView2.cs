@@ -260,7 +260,8 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 source = value;
                 if (value is null || CoreWebView2 is null || CoreWebView2.Local(value) is not { } local || !CoreWebView2.Navigate(value)) return;
-                Open(local);
+                // A window started hidden (in the tray) opens the page when it is shown.
+                if (Visible) Open(local);
             }
         }
 
@@ -275,13 +276,17 @@ namespace Microsoft.Web.WebView2.WinForms
             browser = Process.Start(new ProcessStartInfo(parts[0], arguments) { UseShellExecute = false });
         }
 
-        protected override void OnVisibleChanged(EventArgs e)
+        protected override void OnParentChanged(EventArgs e)
         {
-            base.OnVisibleChanged(e);
+            base.OnParentChanged(e);
             // The browser window follows the launcher window: hidden to the tray closes it, shown
             // again opens the page anew.
-            if (!Visible) Close();
-            else if (source is not null && CoreWebView2?.Local(source) is { } local) Open(local);
+            if (Parent is { } parent)
+                parent.VisibleChanged += (_, _) =>
+                {
+                    if (!parent.Visible) Close();
+                    else if (source is not null && CoreWebView2?.Local(source) is { } local) Open(local);
+                };
         }
 
         protected override void OnPaint(PaintEventArgs e)
