@@ -45,3 +45,19 @@ public class StoresTests
         Assert.True(EventNotificationPreferences.Load(folder["prefs.json"]).Sound);
     }
 }
+
+public class CompatibilityTests
+{
+    [Fact]
+    public void TheReportDescribesTheGameFolderAndWriteFailsOnABadPath()
+    {
+        using var folder = new TempFolder();
+        var report = CompatibilityCheck.Capture(folder.Path);
+        Assert.True(report.FolderExists && report.FolderWritable);
+        Assert.NotNull(report.FreeBytes);
+        Assert.False(CompatibilityCheck.Capture(folder["missing"]).FolderExists);
+        CompatibilityCheck.Write(folder["report.json"]);
+        Assert.Contains("\"FolderWritable\"", File.ReadAllText(folder["report.json"]));
+        Assert.ThrowsAny<IOException>(() => CompatibilityCheck.Write(folder["no/such/dir/report.json"]));
+    }
+}

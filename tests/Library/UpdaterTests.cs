@@ -52,6 +52,15 @@ public class UpdaterTests
     }
 
     [Fact]
+    public async Task ASignedListWithAPathOutsideTheFolderIsRefused()
+    {
+        using var folder = new TempFolder();
+        var server = new UpdateServer { Files = { ["../evil.exe"] = Bytes("x") } };
+        using var updater = server.Updater(folder["game"]);
+        await Assert.ThrowsAsync<InvalidDataException>(() => updater.Check(default));
+    }
+
+    [Fact]
     public async Task ANewListPrunesStaleFilesButKeepsPersonalOnes()
     {
         using var folder = new TempFolder();
