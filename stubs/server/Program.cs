@@ -46,7 +46,8 @@ if (File.Exists(pfxPath)) certificate = X509CertificateLoader.LoadPkcs12FromFile
 else
 {
     using var tlsKey = RSA.Create(2048);
-    var request = new CertificateRequest("CN=localhost", tlsKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    // A subject of its own keeps cert-sync from taking it for an earlier stand-in certificate.
+    var request = new CertificateRequest($"CN=localhost, O=MU Velneria stand-in {Guid.NewGuid():N}", tlsKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     var names = new SubjectAlternativeNameBuilder();
     names.AddDnsName("localhost");
     request.CertificateExtensions.Add(names.Build());
