@@ -16,23 +16,13 @@ internal static class CompatibilityCheck
     {
         var folder = string.IsNullOrWhiteSpace(install) ? "" : Path.GetFullPath(install);
         var exists = folder.Length > 0 && Directory.Exists(folder);
-        var writable = false;
+        var writable = exists && LauncherWindow.CanWrite(folder);
         long? free = null;
         var executable = "";
         var found = false;
         if (exists)
-        {
-            try
-            {
-                var probe = Path.Combine(folder, $".velneria-write-test-{Guid.NewGuid():N}");
-                File.WriteAllText(probe, "ok");
-                File.Delete(probe);
-                writable = true;
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             try { free = new DriveInfo(Path.GetPathRoot(folder)!).AvailableFreeSpace; }
             catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { }
-        }
         try
         {
             executable = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "launcher.json")))?.Executable ?? "";

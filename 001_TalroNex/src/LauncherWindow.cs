@@ -1249,7 +1249,7 @@ internal sealed class LauncherWindow : Form
     /// name. Access, IO and security errors return false; any other exception propagates. The
     /// folder may be left behind even when the probe fails.
     /// </summary>
-    private static bool CanWrite(string dir)
+    internal static bool CanWrite(string dir)
     {
         try
         {
