@@ -10,7 +10,7 @@
   const time = seconds => seconds >= 3600 ? Math.floor(seconds / 3600) + 'h ' + Math.floor(seconds % 3600 / 60) + 'min' : Math.floor(seconds / 60) + 'min ' + Math.floor(seconds % 60) + 's';
   const stateNames = { uninstalled: 'Nenhuma pasta escolhida', idle: 'Pronto para verificar', checking: 'Verificando arquivos', available: 'Atualização disponível',
     downloading: 'Baixando', paused: 'Pausado', ready: 'Pronto para jogar', running: 'Jogo aberto', error: 'Erro' };
-  let install = '', requestId = 0, rankingRequest = 0, marketRequest = 0, eventsRequest = '', marketPage = 1, pixOrder = null, state = '';
+  let install = '', requestId = 0, rankingRequest = 0, marketRequest = 0, eventsRequest = '', marketPage = 1, marketPages = 1, pixOrder = null, state = '', keptExcluded = [];
 
   // Table of rows; the first row's keys are the columns. onRow makes each row clickable.
   function table(rows, onRow) {
@@ -76,10 +76,11 @@
     homeRankingError: () => text('homeRanking', 'Ranking indisponível.'),
     homeEvents: m => showEvents('homeEvents', m.data),
     homeEventsError: () => text('homeEvents', 'Agenda indisponível.'),
-    events: m => { if (m.requestId === eventsRequest) showEvents('eventsList', m.data); },
-    eventsError: m => { if (m.requestId === eventsRequest) text('eventsList', 'Não foi possível carregar a agenda.'); },
+    events: m => { if (m.requestId === eventsRequest) { eventsRequest = ''; showEvents('eventsList', m.data); } },
+    eventsError: m => { if (m.requestId === eventsRequest) { eventsRequest = ''; text('eventsList', 'Não foi possível carregar a agenda.'); } },
     eventNotificationPreferences: m => {
-      $('alertsForm').classList.remove('hidden');
+      document.querySelector('[data-tab="events"]').click(); $('alertsForm').classList.remove('hidden');
+      keptExcluded = m.excluded.filter(n => !m.names.includes(n));
       $('alertEnabled').checked = m.enabled; $('alertSound').checked = m.sound; $('alertTray').checked = m.keepInTray;
       $('alertNames').innerHTML = m.names.map(n => '<label><input type="checkbox" data-event="' + esc(n) + '"' + (m.excluded.includes(n) ? '' : ' checked') + '> ' + esc(n) + '</label>').join('');
       text('alertsMessage', '');
@@ -88,7 +89,7 @@
     eventNotificationsSaveError: m => text('alertsMessage', m.message),
     ranking: m => { if (m.requestId === rankingRequest) showTable('rankingTable', m.data.rows, row => post('rankingProfile', { key: row.name })); },
     rankingError: m => { if (m.requestId === rankingRequest) text('rankingTable', m.message); },
-    market: m => { if (m.requestId === marketRequest) showTable('marketTable', m.data.items, item => post('openMarketItem', { key: String(item.id) })); },
+    market: m => { if (m.requestId === marketRequest) { marketPages = m.data.pages || 1; showTable('marketTable', m.data.items, item => post('openMarketItem', { key: String(item.id) })); } },
     marketError: m => { if (m.requestId === marketRequest) text('marketTable', m.message); },
     clientOptions: m => {
       const names = { GraphicsEnabled: ['0', '1'], Bloom: ['0', '1'], Antialiasing: ['0', '2', '4', '8', '16'], Anisotropy: ['0', '2', '4', '8', '16'], SSAO: ['0', '1'], DOF: ['0', '1'], SkyBox: ['0', '1'], DayNight: ['0', '1'],
@@ -121,7 +122,8 @@
     }
   });
   document.querySelectorAll('.edge').forEach(edge => edge.addEventListener('mousedown', () => post('resize', { key: edge.dataset.edge })));
-  document.querySelector('header').addEventListener('dblclick', () => post('maximize'));
+  document.querySelector('header').addEventListener('dblclick', e => { if (!e.target.closest('button')) post('maximize'); });
+  document.querySelector('[data-action="forgetRememberedAccount"]').addEventListener('click', () => { $('password').value = ''; $('remember').checked = false; });
   document.addEventListener('change', e => {
     if (e.target.dataset.option) post('saveClientOption', { option: e.target.dataset.option, value: e.target.value });
     if (e.target.id === 'startup') post('setWindowsStartup', { key: String(e.target.checked) });
@@ -133,8 +135,9 @@
     intent: crypto.randomUUID ? crypto.randomUUID() : '10000000-1000-4000-8000-100000000000'.replace(/[018]/g, c => (c ^ crypto.getRandomValues(new Uint8Array(1))[0] & 15 >> c / 4).toString(16)) }));
   $('pixCheck').onclick = () => { if (pixOrder != null) post('pixStatus', { key: String(pixOrder) }); else text('walletMessage', 'Gere um PIX primeiro.'); };
   submit('alertsForm', () => post('saveEventNotifications', { key: JSON.stringify({ Enabled: $('alertEnabled').checked, Sound: $('alertSound').checked, KeepInTray: $('alertTray').checked,
-    Excluded: Array.from(document.querySelectorAll('[data-event]')).filter(x => !x.checked).map(x => x.dataset.event) }) }));
-  function loadEvents() { eventsRequest = String(++requestId); text('eventsList', 'Carregando…'); post('events', { key: eventsRequest }); }
+    Excluded: keptExcluded.concat(Array.from(document.querySelectorAll('[data-event]')).filter(x => !x.checked).map(x => x.dataset.event)) }) }));
+  // While a load is pending the page keeps waiting for its answer rather than starting another.
+  function loadEvents() { if (eventsRequest) return; eventsRequest = String(++requestId); text('eventsList', 'Carregando…'); post('events', { key: eventsRequest }); }
   $('eventsLoad').onclick = loadEvents;
   function loadRanking() { rankingRequest = ++requestId; text('rankingTable', 'Carregando…'); post('ranking', { rankingType: $('rankingType').value, period: $('rankingPeriod').value, requestId: rankingRequest }); }
   submit('rankingForm', loadRanking);
@@ -144,6 +147,6 @@
   }
   submit('marketForm', () => { marketPage = 1; loadMarket(); });
   $('marketPrev').onclick = () => { if (marketPage > 1) { marketPage--; loadMarket(); } };
-  $('marketNext').onclick = () => { marketPage++; loadMarket(); };
+  $('marketNext').onclick = () => { if (marketPage < marketPages) { marketPage++; loadMarket(); } };
   post('init');
 })();
