@@ -5,7 +5,8 @@
  * data.json and its own state: the account API under /api (session with a CSRF token and a cookie,
  * login, me, logout, recover with a captcha image whose text it logs, wallet/profile, wallet/create,
  * wallet/status), /events/upcoming, /api/ranking, /api/status, /api/news and /api/market, and the
- * two update manifests, built from the files of the client folder and the launcher file, signed
+ * two update manifests, built from the files of the client folder (less the player's own INI
+ * files) and the launcher file, signed
  * with its own RSA key, with the files served by hash. A PIX charge stays unpaid unless the server
  * was started with --test-payments and a test marks it paid. It writes a launcher.json that points
  * at itself and holds its public key.
@@ -229,8 +230,11 @@ app.MapGet("/api/market", (int? page, string? q, string? category, string? sort)
 foreach (var path in new[] { "/perfil/{kind}/{name}", "/noticias/{key?}", "/market/item/{id}", "/painel/conta", "/cadastro" })
     app.MapGet(path, (HttpContext context) => Results.Content($"<!DOCTYPE html><meta charset=utf-8><title>MU Velneria</title><h1>MU Velneria</h1><p>{System.Net.WebUtility.HtmlEncode(Uri.UnescapeDataString(context.Request.Path))}</p>", "text/html"));
 
-// The update server: each manifest lists its folder's files, signed, with the content by hash.
+// The update server: each manifest lists its folder's files, signed, with the content by hash. The
+// player's own files (the names Security.Personal gives) are never published.
+string[] personal = ["Settings.ini", "QeffectsGL.ini"];
 IEnumerable<(string Relative, string Full)> ClientFiles() => Directory.EnumerateFiles(clientDir, "*", SearchOption.AllDirectories)
+    .Where(full => !personal.Contains(Path.GetFileName(full), StringComparer.OrdinalIgnoreCase))
     .Select(full => (Path.GetRelativePath(clientDir, full).Replace('\\', '/'), full)).OrderBy(f => f.Item1, StringComparer.Ordinal);
 IEnumerable<(string Relative, string Full)> LauncherFiles() => launcherFile.Length > 0 ? [("Mu Velneria Season6.exe", Path.GetFullPath(launcherFile))] : [];
 string Hash(string full)
