@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root=$PWD run=$PWD/.run port=${PORT:-5443} need=""
-for tool in mono:mono-complete Xvfb:xvfb chromium:chromium cert-sync:ca-certificates-mono; do command -v "${tool%%:*}" >/dev/null || need+=" ${tool#*:}"; done
+for tool in mono:mono-complete Xvfb:xvfb chromium:chromium cert-sync:ca-certificates-mono icewm:icewm; do command -v "${tool%%:*}" >/dev/null || need+=" ${tool#*:}"; done
 if [ -n "$need" ]; then apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; fi
 dotnet build Velneria.sln -nologo -v q
 mkdir -p "$run/launcher" "$run/data/MuVelneria" "$run/game"
@@ -22,6 +22,9 @@ cert-sync --user "$run/server/cert.pem" >/dev/null
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :99 -screen 0 1600x1000x24 >/dev/null 2>&1 &
   export DISPLAY=:99
+  # icewm gives the display a window manager and a system tray (the launcher's tray icon).
+  sleep 1; icewm >/dev/null 2>&1 &
 fi
-export MONO_IOMAP=all VELNERIA_WEBVIEW2_BROWSER=${VELNERIA_WEBVIEW2_BROWSER:-chromium --ignore-certificate-errors}
+# A copy of the exe elsewhere (the self-update helper) loads the Win32 stand-ins from the launcher folder.
+export LD_LIBRARY_PATH=$run/launcher${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} MONO_IOMAP=all VELNERIA_WEBVIEW2_BROWSER=${VELNERIA_WEBVIEW2_BROWSER:-chromium --ignore-certificate-errors}
 cd "$run/launcher" && mono "Mu Velneria Season6.exe" "$@"

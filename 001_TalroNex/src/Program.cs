@@ -324,8 +324,9 @@ sealed class GraphicsOptions
     }
 
     /// <summary>
-    /// With no backup this does nothing. The backup is deleted only after Apply succeeds, so a
-    /// failed restore can be tried again, and the next Set takes a fresh snapshot.
+    /// With no backup this changes nothing and returns the current values. The backup is deleted
+    /// only after Apply succeeds, so a failed restore can be tried again, and the next Set takes a
+    /// fresh snapshot.
     /// </summary>
     public System.Collections.Generic.Dictionary<string, string?> Restore(string root)
     {
