@@ -25,6 +25,8 @@ if [ -z "${DISPLAY:-}" ]; then
   # icewm gives the display a window manager and a system tray (the launcher's tray icon).
   sleep 1; icewm >/dev/null 2>&1 &
 fi
+# The sound device: an ALSA output that discards, so that the alerts' sound returns.
+echo 'pcm.!default { type null }' > "$run/alsa.conf"
 # A copy of the exe elsewhere (the self-update helper) loads the Win32 stand-ins from the launcher folder.
-export LD_LIBRARY_PATH=$run/launcher${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} MONO_IOMAP=all VELNERIA_WEBVIEW2_BROWSER=${VELNERIA_WEBVIEW2_BROWSER:-chromium --ignore-certificate-errors}
+export LD_LIBRARY_PATH=$run/launcher${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} MONO_IOMAP=all VELNERIA_WEBVIEW2_BROWSER=${VELNERIA_WEBVIEW2_BROWSER:-chromium --ignore-certificate-errors} ALSA_CONFIG_PATH=$run/alsa.conf
 cd "$run/launcher" && mono "Mu Velneria Season6.exe" "$@"

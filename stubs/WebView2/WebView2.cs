@@ -206,13 +206,19 @@ namespace Microsoft.Web.WebView2.Core
             response.Close();
         }
 
-        public void Dispose()
+        /// <summary>Aborts the open event streams: posts wait in unsent for the next page.</summary>
+        internal void DropStreams()
         {
             lock (gate)
             {
                 foreach (var stream in streams) try { stream.Abort(); } catch (ObjectDisposedException) { }
                 streams.Clear();
             }
+        }
+
+        public void Dispose()
+        {
+            DropStreams();
             try { listener.Close(); } catch (ObjectDisposedException) { }
         }
     }
@@ -299,6 +305,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             try { if (browser is { HasExited: false }) browser.Kill(); } catch (InvalidOperationException) { }
             browser = null;
+            CoreWebView2?.DropStreams();
         }
 
         protected override void Dispose(bool disposing)

@@ -303,7 +303,7 @@ static byte[] Png(int width, int height, byte[] rgb)
 {
     using var raw = new MemoryStream();
     using (var zlib = new ZLibStream(raw, CompressionLevel.Optimal, true))
-        for (var y = 0; y < height; y++) { zlib.WriteByte(0); zlib.Write(rgb, y * width * 3, width * 3); }
+        for (var y = 0; y < height; y++) { zlib.WriteByte(0); for (var x = 0; x < width; x++) { zlib.Write(rgb, (y * width + x) * 3, 3); zlib.WriteByte(255); } }
     using var png = new MemoryStream();
     png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
     void Chunk(string type, byte[] body)
@@ -321,7 +321,7 @@ static byte[] Png(int width, int height, byte[] rgb)
     var ihdr = new byte[13];
     System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, width);
     System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), height);
-    ihdr[8] = 8; ihdr[9] = 2;
+    ihdr[8] = 8; ihdr[9] = 6;
     Chunk("IHDR", ihdr);
     Chunk("IDAT", raw.ToArray());
     Chunk("IEND", []);
