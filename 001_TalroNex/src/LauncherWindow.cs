@@ -475,23 +475,28 @@ internal sealed class LauncherWindow : Form
     /// <summary>
     /// Imports the exported session and proves it valid with a Profile call. Nothing is sent when
     /// no session is saved or no API is configured. On any failure the session is discarded and its
-    /// file cleared.
+    /// file cleared, unless a login has replaced it meanwhile.
     /// </summary>
     private async Task RestoreSession()
     {
+        AccountApi? api = null;
         try
         {
             var export = RememberedSession.Load(SessionPath);
             if (export is null || string.IsNullOrWhiteSpace(config.AccountApiUrl)) return;
-            accountApi = new AccountApi(config.AccountApiUrl);
-            accountApi.ImportSession(export);
-            var profile = await accountApi.Profile();
+            accountApi = api = new AccountApi(config.AccountApiUrl);
+            api.ImportSession(export);
+            var profile = await api.Profile();
+            // A login made meanwhile replaced this API and owns the session from then on.
+            if (accountApi != api) return;
             rememberSession = true;
             Send(new { type = "profile", profile, remembered = true });
         }
         catch
         {
-            accountApi?.Dispose(); accountApi = null;
+            api?.Dispose();
+            if (accountApi != api) return;
+            accountApi = null;
             rememberSession = false;
             RememberedSession.Clear(SessionPath);
         }
@@ -1182,7 +1187,9 @@ internal sealed class LauncherWindow : Form
         if (launchAfterCheck)
         {
             launchAfterCheck = false;
-            if (state == "ready" && !paused) await Launch();
+            // Nothing awaits this task, so a failed game start is reported here.
+            try { if (state == "ready" && !paused) await Launch(); }
+            catch (Exception ex) { Fail(ex); }
         }
     }
     /// <summary>
