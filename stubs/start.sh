@@ -10,7 +10,7 @@ for tool in mono:mono-complete Xvfb:xvfb chromium:chromium cert-sync:ca-certific
 if [ -n "$need" ]; then apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; fi
 dotnet build Velneria.sln -nologo -v q
 mkdir -p "$run/launcher" "$run/data/MuVelneria" "$run/game"
-cp -r 001_TalroNex/bin/Debug/net48/. "$run/launcher/"
+cp -r TalroNex/bin/Debug/net48/. "$run/launcher/"
 export XDG_DATA_HOME=$run/data
 [ -f "$run/data/MuVelneria/installation.txt" ] || printf %s "$run/game" > "$run/data/MuVelneria/installation.txt"
 dotnet stubs/server/bin/Debug/net10.0/Velneria.StubServer.dll --port "$port" --state "$run/server" --client stubs/server/client \
