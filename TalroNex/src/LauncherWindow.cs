@@ -377,10 +377,7 @@ internal sealed class LauncherWindow : Form
     /// </summary>
     private async Task Initialize()
     {
-        string environmentFolder;
-        CoreWebView2Environment environment;
-        environmentFolder = Path.Combine(user, "WebView2");
-        environment = await CoreWebView2Environment.CreateAsync(null, environmentFolder);
+        var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(user, "WebView2"));
         await web.EnsureCoreWebView2Async(environment);
         web.CoreWebView2.SetVirtualHostNameToFolderMapping("launcher.velneria", UiAssets.Prepare(user), CoreWebView2HostResourceAccessKind.DenyCors);
         web.CoreWebView2.Settings.IsNonClientRegionSupportEnabled = true;
@@ -1227,13 +1224,12 @@ internal sealed class LauncherWindow : Form
             transfer?.Dispose();
             throw;
         }
-        var cleanup = transfer;
         // The game process raises Exited on another thread, so UI work goes through BeginInvoke.
         // An InvalidOperationException is caught in case the window handle goes away between the
         // check and the call.
         game.Exited += (_, _) =>
         {
-            try { cleanup?.Dispose(); } catch { }
+            try { transfer?.Dispose(); } catch { }
             if (!IsDisposed && IsHandleCreated)
             {
                 try { BeginInvoke(() => { Status("ready"); Show(); WindowState = FormWindowState.Normal; }); }

@@ -167,7 +167,7 @@ sealed class GraphicsOptions
     /// <summary>
     /// Prefix for the backup path; Backup adds a suffix for each client folder.
     /// </summary>
-    readonly string fb;
+    readonly string backupBase;
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     static extern uint GetPrivateProfileString(
@@ -185,12 +185,12 @@ sealed class GraphicsOptions
         string? value,
         string path);
 
-    public GraphicsOptions(string backupBase) => fb = backupBase;
+    public GraphicsOptions(string backupBase) => this.backupBase = backupBase;
     /// <summary>
     /// The suffix is the first 16 hex digits of the SHA-256 of the upper-cased full folder path, so
     /// each client folder gets its own backup, and paths that differ only in letter case share one.
     /// </summary>
-    string Backup(string root) => fb + "." +
+    string Backup(string root) => backupBase + "." +
         Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(System.IO.Path.GetFullPath(root).ToUpperInvariant()))).Substring(0, 16) +
         ".graphics.json";
@@ -373,9 +373,8 @@ static class Program
             Application.Run(new SelfUpdateWindow(args));
             return;
         }
-        int launcherPid = 0;
         if (args.Length >= 2 && args[0] == "--after-relocate" &&
-            int.TryParse(args[1], out launcherPid))
+            int.TryParse(args[1], out int launcherPid))
         {
             // Wait for the previous launcher process to close, bounded so
             // startup cannot be blocked indefinitely.
